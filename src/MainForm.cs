@@ -151,7 +151,22 @@ namespace CombatArms.Launcher
             // window border is not included.
             Bitmap bitmap = new Bitmap(_root.Width, _root.Height);
             _root.DrawToBitmap(bitmap, new Rectangle(Point.Empty, _root.Size));
+            // Mono's DrawToBitmap paints the control alone, without its children: draw them too there.
+            if (Type.GetType("Mono.Runtime") != null) DrawChildren(_root, bitmap, Point.Empty);
             return bitmap;
+        }
+
+        private static void DrawChildren(Control parent, Bitmap bitmap, Point offset)
+        {
+            // Controls[0] is on top, so the last child is drawn first.
+            for (int i = parent.Controls.Count - 1; i >= 0; i--)
+            {
+                Control child = parent.Controls[i];
+                if (!child.Visible) continue;
+                Point at = new Point(offset.X + child.Left, offset.Y + child.Top);
+                child.DrawToBitmap(bitmap, new Rectangle(at, child.Size));
+                DrawChildren(child, bitmap, at);
+            }
         }
 
         private void BuildMainPanel()
