@@ -704,9 +704,12 @@ namespace CombatArms.Launcher
             // size and SHA-256 passed in.
             SelfUpdate.SwapIn(exePath);
 
+            // The game root is passed on, so a launcher started with --game-dir goes on patching
+            // that folder rather than its own.
             ProcessStartInfo psi = new ProcessStartInfo
             {
                 FileName = exePath,
+                Arguments = "--game-dir \"" + _gameRoot + "\"",
                 WorkingDirectory = _gameRoot
             };
             // The new launcher is started before Environment.Exit(0). Exit ends this process at
