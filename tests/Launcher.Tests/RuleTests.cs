@@ -74,10 +74,15 @@ namespace Launcher.Tests
         }
 
         [Fact]
-        public void Config_MissingKeyAndBadJsonFail()
+        public void Config_EmbeddedDefaultReads_MissingKeyAndBadJsonFail()
         {
-            var config = LauncherConfigReader.Parse("{\"server\":\"h\",\"authPort\":10002,\"patchUrl\":\"p\",\"clanUrl\":\"c\"}");
-            Assert.Equal(10002, config.AuthPort);
+            using (var stream = typeof(CombatArms.Launcher.MainForm).Assembly.GetManifestResourceStream("launcher-default.json"))
+            using (var reader = new StreamReader(stream))
+            {
+                var config = LauncherConfigReader.Parse(reader.ReadToEnd());
+                Assert.Equal(10002, config.AuthPort);
+                Assert.Equal("http://127.0.0.1:10001/patch/", config.PatchUrl);
+            }
 
             var missing = Assert.Throws<FormatException>(() => LauncherConfigReader.Parse("{\"server\":\"h\",\"patchUrl\":\"p\",\"clanUrl\":\"c\"}"));
             Assert.Contains("authPort", missing.Message);
