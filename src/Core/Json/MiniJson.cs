@@ -23,7 +23,7 @@ namespace CombatArms.Launcher.Core.Json
             return value;
         }
 
-        /// <summary>Writes dictionaries, strings, numbers, booleans and null.</summary>
+        /// <summary>Writes dictionaries, strings, numbers and null.</summary>
         public static string Serialize(object value)
         {
             var sb = new StringBuilder();
@@ -37,8 +37,6 @@ namespace CombatArms.Launcher.Core.Json
                 sb.Append("null");
             else if (value is string s)
                 WriteString(sb, s);
-            else if (value is bool b)
-                sb.Append(b ? "true" : "false");
             else if (value is IDictionary<string, object> obj)
             {
                 sb.Append('{');
