@@ -772,7 +772,21 @@ namespace CombatArms.Launcher
 
             // The game config is rewritten on every Play, before the engine starts, so it always
             // carries the current server, port and resolution.
-            GameConfigWriter.WriteAll(_gameRoot, _config.Server, _config.AuthPort, _config.ClanUrl, width, height);
+            try
+            {
+                GameConfigWriter.WriteAll(_gameRoot, _config.Server, _config.AuthPort, _config.ClanUrl, width, height);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    "Could not write the game config:\n\n" + ex.Message,
+                    "Combat Arms",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Error);
+                SetStatus("Ready to play.");
+                _play.Enabled = true;
+                return;
+            }
 
             try
             {

@@ -226,8 +226,17 @@ namespace CombatArms.Launcher
                         return HeadlessOutcome.NoPatchPublished;
                     }
 
-                    manifestResponse.EnsureSuccessStatusCode();
+                    if (!manifestResponse.IsSuccessStatusCode)
+                    {
+                        log.Write("ERROR: update server answered " + (int)manifestResponse.StatusCode + " for the manifest.");
+                        return HeadlessOutcome.Failed;
+                    }
                     manifest = ManifestReader.Parse(await manifestResponse.Content.ReadAsStringAsync());
+                }
+                catch (FormatException ex)
+                {
+                    log.Write("ERROR: manifest could not be read: " + ex.Message);
+                    return HeadlessOutcome.Failed;
                 }
                 catch (Exception ex)
                 {

@@ -165,7 +165,20 @@ namespace Launcher.Tests
 
                 var config = new LauncherConfig { Server = "127.0.0.1", AuthPort = 10002, PatchUrl = env.PatchUrl, ClanUrl = env.ClanUrl };
                 using (var form = new MainForm(env.Game(""), config, false))
-                    typeof(MainForm).GetMethod("PlayClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, EventArgs.Empty });
+                {
+                    MethodInfo play = typeof(MainForm).GetMethod("PlayClicked", BindingFlags.NonPublic | BindingFlags.Instance);
+                    // A config file that cannot be written: the error box is closed, Play comes back and nothing starts.
+                    using (new FileStream(env.Game("connect.cfg"), FileMode.Create, FileAccess.Write, FileShare.None))
+                    using (var closer = new System.Windows.Forms.Timer { Interval = 300 })
+                    {
+                        closer.Tick += (s, e) => { foreach (var box in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(f => f != form).ToList()) box.Close(); };
+                        closer.Start();
+                        play.Invoke(form, new object[] { form, EventArgs.Empty });
+                    }
+                    Assert.True(((System.Windows.Forms.Button)typeof(MainForm).GetField("_play", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Enabled);
+                    Assert.False(File.Exists(env.Game("engine-started.txt")));
+                    play.Invoke(form, new object[] { form, EventArgs.Empty });
+                }
 
                 string record = env.Game("engine-started.txt");
                 for (int i = 0; i < 300 && !File.Exists(record); i++) Thread.Sleep(100);
