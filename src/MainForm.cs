@@ -755,8 +755,8 @@ namespace CombatArms.Launcher
             }
 
             // Fullscreen resolution: the primary display's native resolution, 1920x1080 otherwise.
-            int width = 1920;
-            int height = 1080;
+            int width = GameConfigWriter.DefaultScreenWidth;
+            int height = GameConfigWriter.DefaultScreenHeight;
             try
             {
                 // A null PrimaryScreen yields an empty rectangle, which fails the size test and
