@@ -107,7 +107,7 @@ namespace CombatArms.Launcher
                 {
                     // The news fetch is started and not awaited, so it runs alongside the update
                     // check. A slow news server does not delay patching.
-                    LoadNewsAsync();
+                    _ = LoadNewsAsync();
                     try { await StartupAsync(); }
                     catch (Exception ex)
                     {
@@ -123,7 +123,7 @@ namespace CombatArms.Launcher
         protected override void Dispose(bool disposing)
         {
             // Only the managed HttpClient is released, and only on an explicit dispose.
-            if (disposing) this._accountHttp.Dispose();
+            if (disposing) _accountHttp.Dispose();
             base.Dispose(disposing);
         }
 
@@ -623,7 +623,7 @@ namespace CombatArms.Launcher
                 // The hash of the running executable lets the planner decide whether the launcher
                 // itself differs from the manifest's entry.
                 string selfSha = FileHasher.Sha256File(Application.ExecutablePath);
-                string cachePath = System.IO.Path.Combine(_gameRoot, "launcher-state.json");
+                string cachePath = Path.Combine(_gameRoot, "launcher-state.json");
                 Dictionary<string, FileState> cache = StateCache.Load(cachePath);
                 UpdatePlan plan = UpdatePlanner.Compute(manifest, _gameRoot, cache, selfSha);
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using System.IO;
 using System.Threading;

@@ -39,7 +39,7 @@ namespace CombatArms.Launcher.Core
         public static string BuildAutoexecCfg(string inputDefaultsContent, int screenWidth, int screenHeight)
         {
             return inputDefaultsContent +
-                $"\"Windowed\" \"1\"\r\n" +
+                "\"Windowed\" \"1\"\r\n" +
                 $"\"ScreenWidth\" \"{screenWidth}\"\r\n" +
                 $"\"ScreenHeight\" \"{screenHeight}\"\r\n" +
                 "\"MouseSmoothingEnable\" \"0\"\r\n" +
