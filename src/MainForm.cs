@@ -449,15 +449,15 @@ namespace CombatArms.Launcher
             // Login and invite are trimmed, but passwords are used as typed, so leading or
             // trailing spaces in them count.
             string login = _caLogin.Value.Trim();
-            string pw = _caPassword.Value;
+            string password = _caPassword.Value;
             string confirm = _caConfirm.Value;
             string invite = _caInvite.Value.Trim();
 
             // The ?? chain reports only the first failing rule, in this order: login, password,
             // confirm, invite. Reordering it changes which message the user sees first.
             string validationError = AccountValidation.ValidateLogin(login)
-                                     ?? AccountValidation.ValidatePassword(pw)
-                                     ?? AccountValidation.ValidateConfirmPassword(pw, confirm)
+                                     ?? AccountValidation.ValidatePassword(password)
+                                     ?? AccountValidation.ValidateConfirmPassword(password, confirm)
                                      ?? AccountValidation.ValidateInvite(invite);
             if (validationError != null)
             {
@@ -471,7 +471,7 @@ namespace CombatArms.Launcher
             SetCreateAccountBusy(true);
             try
             {
-                AccountResult result = await AccountClient.RegisterAsync(_accountHttp, _config.ClanUrl, login, pw, invite);
+                AccountResult result = await AccountClient.RegisterAsync(_accountHttp, _config.ClanUrl, login, password, invite);
                 if (result.Success)
                 {
                     ClearCreateAccountFields();
@@ -511,12 +511,12 @@ namespace CombatArms.Launcher
         {
             string login = _cpLogin.Value.Trim();
             string current = _cpCurrent.Value;
-            string np = _cpNew.Value;
-            string nc = _cpConfirm.Value;
+            string newPassword = _cpNew.Value;
+            string confirm = _cpConfirm.Value;
 
             string validationError = AccountValidation.ValidateLogin(login)
-                                     ?? AccountValidation.ValidatePassword(np)
-                                     ?? AccountValidation.ValidateConfirmPassword(np, nc);
+                                     ?? AccountValidation.ValidatePassword(newPassword)
+                                     ?? AccountValidation.ValidateConfirmPassword(newPassword, confirm);
             // The current password is checked only for being empty, not against the 8-32 length
             // rule. The check runs only after the other rules pass, so it keeps its place at the
             // end of the order.
@@ -530,7 +530,7 @@ namespace CombatArms.Launcher
             SetChangePasswordBusy(true);
             try
             {
-                AccountResult result = await AccountClient.ChangePasswordAsync(_accountHttp, _config.ClanUrl, login, current, np);
+                AccountResult result = await AccountClient.ChangePasswordAsync(_accountHttp, _config.ClanUrl, login, current, newPassword);
                 if (result.Success)
                 {
                     ClearChangePasswordFields();
